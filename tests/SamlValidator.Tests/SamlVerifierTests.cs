@@ -13,11 +13,19 @@ namespace SamlValidator.Tests
         private const string Upn = "jdoe@example.com";
 
         /// <summary>
+        /// The path of a file of the test data.
+        /// </summary>
+        private static string DataPath(string name)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", name);
+        }
+
+        /// <summary>
         /// Reads a file of the test data as text.
         /// </summary>
         private static string Read(string name)
         {
-            return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", name));
+            return File.ReadAllText(DataPath(name));
         }
 
         /// <summary>
@@ -25,7 +33,7 @@ namespace SamlValidator.Tests
         /// </summary>
         private static string SpPfx()
         {
-            return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "sp.pfx")));
+            return Convert.ToBase64String(File.ReadAllBytes(DataPath("sp.pfx")));
         }
 
         /// <summary>
