@@ -33,7 +33,7 @@ namespace Saml
             {
                 X509Certificate2 decryptCertificate = new X509Certificate2(Convert.FromBase64String(decryptCertificateStr));
                 // Load the transport certificate and key
-                m_transportKey = decryptCertificate.PrivateKey as RSACryptoServiceProvider;
+                m_transportKey = decryptCertificate.GetRSAPrivateKey();
             }
             catch (Exception)
             {
@@ -158,10 +158,10 @@ namespace Saml
 
             SignedXml signedXml = new SignedXml(signElement);
 
-            if (this.m_signCertificate.cert.PrivateKey == null)
+            if (this.m_signCertificate.cert.GetRSAPrivateKey() == null)
                 throw new InvalidDataException("Private key required for signing. Please load certificate with private key.");
 
-            signedXml.SigningKey = this.m_signCertificate.cert.PrivateKey;
+            signedXml.SigningKey = this.m_signCertificate.cert.GetRSAPrivateKey();
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
 
             Reference reference = new Reference();
@@ -277,6 +277,10 @@ namespace Saml
                 return false;
 
             Reference signatableElementReference = (Reference)signedXml.SignedInfo.References[0];
+
+            //a SAML signature references the signed element by its ID
+            if (String.IsNullOrEmpty(signatableElementReference.Uri))
+                return false;
 
             //We need to find if the actual referenced URI ID is really the ID of the element being validated.
             string id = signatableElementReference.Uri.Substring(1);
