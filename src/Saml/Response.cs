@@ -158,10 +158,11 @@ namespace Saml
 
             SignedXml signedXml = new SignedXml(signElement);
 
-            if (this.m_signCertificate.cert.GetRSAPrivateKey() == null)
+            RSA signingKey = this.m_signCertificate.cert.GetRSAPrivateKey();
+            if (signingKey == null)
                 throw new InvalidDataException("Private key required for signing. Please load certificate with private key.");
 
-            signedXml.SigningKey = this.m_signCertificate.cert.GetRSAPrivateKey();
+            signedXml.SigningKey = signingKey;
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
 
             Reference reference = new Reference();
