@@ -24,10 +24,10 @@ namespace Saml
             get { return m_xmlDoc.OuterXml; }
         }
 
-        public Response(string singCertificateStr, string decryptCertificateStr)
+        public Response(string signCertificateStr, string decryptCertificateStr)
         {
             m_signCertificate = new Certificate();
-            m_signCertificate.LoadCertificate(singCertificateStr);
+            m_signCertificate.LoadCertificate(signCertificateStr);
 
             try
             {
