@@ -197,9 +197,7 @@ namespace Saml
 
         public void LoadXmlFromBase64(string response)
         {
-            UTF8Encoding encoding = new UTF8Encoding();
-
-            LoadXml(encoding.GetString(Convert.FromBase64String(response)));
+            LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(response)));
         }
 
         /// <summary>
@@ -297,11 +295,7 @@ namespace Saml
             if (IsEncrtyptedAssertion())
                 return false;
 
-            string xpath;
-
-            xpath = "/samlp:Response/saml:Assertion";
-
-            XmlElement assertionElem = this.m_xmlDoc.SelectSingleNode(xpath, this.m_xmlNameSpaceManager) as XmlElement;
+            XmlElement assertionElem = this.m_xmlDoc.SelectSingleNode("/samlp:Response/saml:Assertion", this.m_xmlNameSpaceManager) as XmlElement;
             
             //if its not the root - lets see if its the assertion - we don't support validating other elements in saml
             if (assertionElem != referenceNode)
@@ -321,7 +315,7 @@ namespace Saml
                 DateTime.TryParse(node.Attributes["NotOnOrAfter"].Value, out lastValidTime);
             }
 
-            return DateTime.UtcNow.ToUniversalTime() > lastValidTime.ToUniversalTime();
+            return DateTime.UtcNow > lastValidTime.ToUniversalTime();
         }
 
         private XmlNode SelectAssertionNode(string path)
