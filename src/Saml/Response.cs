@@ -110,10 +110,10 @@ namespace Saml
 
         private static XmlElement GetElement(string element, string elementNS, XmlElement doc)
         {
-            XmlNodeList encryptedDataNodes = doc.GetElementsByTagName(element, elementNS);
-            if (encryptedDataNodes.Count == 0)
+            XmlNodeList nodes = doc.GetElementsByTagName(element, elementNS);
+            if (nodes.Count == 0)
                 return null;
-            return (XmlElement)encryptedDataNodes[0];
+            return (XmlElement)nodes[0];
         }
 
         private SymmetricAlgorithm ExtractSessionKey(XmlDocument encryptedAssertionDoc, string keyAlgorithm)
